@@ -41,6 +41,9 @@ namespace ScriptUpdater
                 return ReturnValues.Success;
             }
 
+            if (args.Length > 0 && args[0] == "--verify-config")
+                return ValidateConfigurationFromAttributes(args);
+
             if (args.Length < LastValidArgumentIndex)
             {
                 Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected 5 (source extension, unity editor path, output path, configuration sources regex filter and response file path ) got {0} ({1})", args.Length, string.Join(",", args));
