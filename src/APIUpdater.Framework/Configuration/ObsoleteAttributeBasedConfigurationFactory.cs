@@ -13,7 +13,7 @@ namespace APIUpdater.Framework.Configuration
         {
             using var assembly = AssemblyDefinition.ReadAssembly(assemblyPath, new ReaderParameters { InMemory = inMemory });
             var types = assembly.MainModule.GetTypes().ToList();
-            Configuration = new ConfigurationProvider(types.Concat(types.SelectMany(MembersOf)).SelectMany(EntriesFrom).ToList());
+            Configuration = new ConfigurationProvider(types.Concat(types.SelectMany(MembersOf)).SelectMany(EntriesFrom));
         }
 
         public ConfigurationProvider Configuration { get; }
