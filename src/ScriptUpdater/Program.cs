@@ -224,8 +224,8 @@ namespace ScriptUpdater
             var savedFiles = new List<(string converted, string original)>();
             foreach (var convertedFile in output)
             {
-                var convertedFullPath = $"{Math.Abs(convertedFile.FileName.GetHashCode())}_{Path.GetFileName(convertedFile.FileName)}";
-                var fullOutputPath = Path.Combine(outputPath, convertedFullPath);
+                var convertedFileName = $"{Math.Abs(convertedFile.FileName.GetHashCode())}_{Path.GetFileName(convertedFile.FileName)}";
+                var fullOutputPath = Path.Combine(outputPath, convertedFileName);
                 try
                 {
                     convertedFile.WriteToFile(fullOutputPath);
