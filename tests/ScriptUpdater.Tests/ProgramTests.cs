@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using static ScriptUpdater.Program.ReturnValues;
 
 namespace ScriptUpdater.Tests
 {
@@ -13,7 +14,7 @@ namespace ScriptUpdater.Tests
 
             class Player
             {
-                PhysicMaterial material = new UnityEngine.PhysicMaterial(); // kept as it is
+                PhysicMaterial material = new UnityEngine.PhysicMaterial(); // this comment stays
             #if ON_PC
                 void Aim(Transform transform) => transform.FindChild("Mouse");
             #else
@@ -42,7 +43,7 @@ namespace ScriptUpdater.Tests
             File.WriteAllText(script, Script);
             File.WriteAllText(responseFile, $"-out:Player.dll -d:ON_PC -r:\"{UnityEngine}\" \"{script}\"");
 
-            Assert.Equal(0, Program.Main(new[] { "cs", folder, folder, "\"UnityEngine\"", $"\"{responseFile}\"" }));
+            Assert.Equal(Success, Program.Main(new[] { "cs", folder, folder, "\"UnityEngine\"", $"\"{responseFile}\"" }));
             var update = File.ReadAllText(updates).Split(" => ");
             Assert.Equal(script, update[1]);
             var expected = Script
@@ -52,7 +53,7 @@ namespace ScriptUpdater.Tests
             Assert.Equal(expected, File.ReadAllText(update[0]));
 
             File.Delete(updates);
-            Assert.Equal(0, Program.Main(new[] { "cs", folder, folder, "NoMatch", responseFile }));
+            Assert.Equal(Success, Program.Main(new[] { "cs", folder, folder, "NoMatch", responseFile }));
             Assert.False(File.Exists(updates));
             Assert.Contains("File: 0/1.", output.ToString());
         }
@@ -60,13 +61,13 @@ namespace ScriptUpdater.Tests
         [Fact]
         public void RefusesTooFewArguments()
         {
-            Assert.Equal(129, Program.Main(new[] { "cs", "Data", "Output" }));
+            Assert.Equal(InvalidCommandLineArguments, Program.Main(new[] { "cs", "Data", "Output" }));
         }
 
         [Fact]
         public void DumpsEachRuleOfAnAssembly()
         {
-            Assert.Equal(0, Program.Main(new[] { "--dump-config", UnityEngine }));
+            Assert.Equal(Success, Program.Main(new[] { "--dump-config", UnityEngine }));
             Assert.Equal(new[]
             {
                 "UnityEngine.PhysicMaterial -> UnityEngine.PhysicsMaterial",
@@ -78,9 +79,9 @@ namespace ScriptUpdater.Tests
         [Fact]
         public void VerifiesThatEachRuleHasItsTarget()
         {
-            Assert.Equal(0, Program.Main(new[] { "--verify-config", UnityEngine }));
+            Assert.Equal(Success, Program.Main(new[] { "--verify-config", UnityEngine }));
             Assert.Equal(-1, Program.Main(new[] { "--verify-config", typeof(ProgramTests).Assembly.Location }));
-            Assert.Equal(129, Program.Main(new[] { "--verify-config" }));
+            Assert.Equal(InvalidCommandLineArguments, Program.Main(new[] { "--verify-config" }));
             Assert.Equal(new[] { "configuration is OK!", "1 invalid configuration found:", "ScriptUpdater.Tests.ProgramTests.Renamed -> Missing" }, OutputLines());
         }
 
